@@ -87,6 +87,13 @@ namespace ABB
 
         protected override void Draw(GameTime gameTime)
         {
+            DrawFrame(gameTime);
+            base.Draw(gameTime);
+        }
+
+        /// <summary>Draws the current state, or the crash screen once a state has failed.</summary>
+        internal void DrawFrame(GameTime gameTime)
+        {
             GraphicsDevice.Viewport = Global.instance.defaultViewport;
             GraphicsDevice.Clear(Color.Black);
 
@@ -106,8 +113,6 @@ namespace ABB
                 GraphicsDevice.Viewport = Global.instance.defaultViewport;
                 exceptionHandler.Draw(gameTime, spriteBatch);
             }
-
-            base.Draw(gameTime);
         }
 
         void ShowException(Exception e)
