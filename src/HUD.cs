@@ -111,7 +111,7 @@ namespace ABB
             spriteBatch.DrawOutlinedText(font, "+", Color.White, Color.Black, 1.0f, 0, new Vector2(view.Width / 2, view.Height / 2), true);
             if (player.CurrentTarget != null)
             {
-                spriteBatch.DrawOutlinedText(font, "TARGET LOCKED", Color.OrangeRed, Color.Black, 0.7f, 0, new Vector2(view.Width / 2, view.Height / 2 + 30), true);
+                spriteBatch.DrawOutlinedText(font, "TARGET LOCKED", Color.OrangeRed, Color.Black, 0.7f, 0, new Vector2(view.Width / 2, 90), true);
             }
 
             if (player.needRespawn)
