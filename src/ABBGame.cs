@@ -36,10 +36,22 @@ namespace ABB
         protected override void Initialize()
         {
             base.Initialize();
+            Start(noOfLocalPlayers);
+        }
 
-            Guide.ShowSignIn(noOfLocalPlayers, false);
+        /// <summary>Signs the local players in and starts every shared object afresh, at the main
+        /// menu.</summary>
+        internal void Start(int players)
+        {
+            if (StateManager.instance != null && StateManager.instance.CurrentState != null)
+            {
+                StateManager.instance.CurrentState.UnloadState();
+            }
+            exceptionHandler = null;
 
-            Global.instance = new Global(GraphicsDevice, noOfLocalPlayers);
+            Guide.ShowSignIn(players, false);
+
+            Global.instance = new Global(GraphicsDevice, players);
             InputState.instance = new InputState();
             SoundManager.instance = new SoundManager();
             LevelManager.instance = new LevelManager();

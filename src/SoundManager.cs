@@ -13,6 +13,7 @@ namespace ABB
         public static SoundManager instance;
 
         readonly Dictionary<string, SoundEffect> sounds = new Dictionary<string, SoundEffect>();
+        readonly List<SoundEffectInstance> playing = new List<SoundEffectInstance>();
 
         public SoundEffectInstance PlaySound(string name, bool loop = false)
         {
@@ -22,7 +23,15 @@ namespace ABB
                 sound = SoundEffect.FromFile(Path.Combine(AppContext.BaseDirectory, "Content", "Sounds", name + ".wav"));
                 sounds[name] = sound;
             }
+            // Each playing sound holds one of the few sound sources until it is disposed.
+            playing.RemoveAll(t =>
+            {
+                bool done = t.IsDisposed || t.State == SoundState.Stopped;
+                if (done) t.Dispose();
+                return done;
+            });
             SoundEffectInstance track = sound.CreateInstance();
+            playing.Add(track);
             track.IsLooped = loop;
             track.Play();
             return track;

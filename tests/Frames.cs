@@ -14,13 +14,22 @@ namespace ABB.Tests
     /// </summary>
     sealed class Frames : IDisposable
     {
+        static ABBGame shared;
+
         public readonly ABBGame game;
         GameTime time = new GameTime(TimeSpan.Zero, TimeSpan.Zero);
 
         public Frames(int players = 1)
         {
-            game = new ABBGame(players);
-            game.RunOneFrame();
+            // One game serves the whole run, started afresh for each test: a process holds one
+            // window and one sound system.
+            if (shared == null)
+            {
+                shared = new ABBGame(players);
+                shared.RunOneFrame();
+            }
+            game = shared;
+            game.Start(players);
             Run(1);
         }
 
@@ -65,10 +74,6 @@ namespace ABB.Tests
             }
         }
 
-        /// <summary>
-        /// The game is left for the process to end: disposing it would shut down the sound
-        /// system, which the next game of the run could not start again.
-        /// </summary>
         public void Dispose()
         {
             NetworkManager.instance.LeaveSession();
