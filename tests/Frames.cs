@@ -16,6 +16,12 @@ namespace ABB.Tests
     {
         static ABBGame shared;
 
+        static Frames()
+        {
+            // The tests' System Link sessions keep to ports of their own.
+            Environment.SetEnvironmentVariable("ABB_SYSTEM_LINK", "localhost:31100-31119");
+        }
+
         public readonly ABBGame game;
         GameTime time = new GameTime(TimeSpan.Zero, TimeSpan.Zero);
 
