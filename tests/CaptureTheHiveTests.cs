@@ -26,11 +26,7 @@ namespace ABB.Tests
             public Match(int scoreLimit = 5)
             {
                 Global.instance.RoundScoreLimit = scoreLimit;
-                host = online.Host();
-                guest = online.Join();
-                online.Pump(() => host.AllGamers.Count == 2 && guest.AllGamers.Count == 2, host, guest);
-                host.StartGame();
-                online.Pump(() => guest.SessionState == NetworkSessionState.Playing, host, guest);
+                online.StartGame(out host, out guest);
 
                 NetworkManager.instance.networkSession = host;
                 hostState.Initialise(online.frames.game.Services, StateManager.DefaultLevel);
@@ -150,11 +146,8 @@ namespace ABB.Tests
         {
             using (Online online = new Online())
             {
-                NetworkSession host = online.Host();
-                NetworkSession guest = online.Join();
-                online.Pump(() => host.AllGamers.Count == 2 && guest.AllGamers.Count == 2, host, guest);
-                host.StartGame();
-                online.Pump(() => guest.SessionState == NetworkSessionState.Playing, guest);
+                NetworkSession host, guest;
+                online.StartGame(out host, out guest);
                 online.frames.Run(1);
                 online.frames.State<OnlineCTHGameState>();
                 PlayerEntity player = (PlayerEntity)guest.LocalGamers[0].Tag;

@@ -38,6 +38,18 @@ namespace ABB.Tests
             return NetworkManager.instance.networkSession;
         }
 
+        /// <summary>Hosts a game, joins it and has the host start it.</summary>
+        public void StartGame(out NetworkSession host, out NetworkSession guest)
+        {
+            NetworkSession hosted = Host();
+            NetworkSession joined = Join();
+            Pump(() => hosted.AllGamers.Count == 2 && joined.AllGamers.Count == 2, hosted, joined);
+            hosted.StartGame();
+            Pump(() => joined.SessionState == NetworkSessionState.Playing, hosted, joined);
+            host = hosted;
+            guest = joined;
+        }
+
         /// <summary>Updates the sessions until done holds, for two seconds at most.</summary>
         public void Pump(Func<bool> done, params NetworkSession[] updated)
         {
