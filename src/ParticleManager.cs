@@ -30,11 +30,6 @@ namespace ABB
             this.capacity = capacity;
         }
 
-        public int Count
-        {
-            get { return particles.Count; }
-        }
-
         public void AddParticle(Vector3 position, Vector3 velocity)
         {
             if (particles.Count < capacity)

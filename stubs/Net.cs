@@ -104,11 +104,6 @@ namespace Microsoft.Xna.Framework.Net
     {
         public PacketWriter() : base(new MemoryStream()) { }
 
-        public int Length
-        {
-            get { return (int)BaseStream.Length; }
-        }
-
         public void Write(Vector3 value)
         {
             Write(value.X);
@@ -130,11 +125,6 @@ namespace Microsoft.Xna.Framework.Net
     public class PacketReader : BinaryReader
     {
         public PacketReader() : base(new MemoryStream()) { }
-
-        public int Length
-        {
-            get { return (int)BaseStream.Length; }
-        }
 
         public Vector3 ReadVector3()
         {
@@ -375,11 +365,6 @@ namespace Microsoft.Xna.Framework.Net
         public bool IsHost
         {
             get { return isHost; }
-        }
-
-        public int MaxGamers
-        {
-            get { return maxGamers; }
         }
 
         #region Hosting
