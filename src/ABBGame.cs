@@ -25,7 +25,6 @@ namespace ABB
             graphics.PreferredBackBufferWidth = 1280;
             graphics.PreferredBackBufferHeight = 720;
             Content.RootDirectory = "Content";
-            Window.Title = "Avatar Battle Bees";
         }
 
         public ExceptionHandler ExceptionHandler

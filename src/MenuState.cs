@@ -101,7 +101,6 @@ namespace ABB
         {
             Global.instance.graphicsDevice.Clear(new Color(40, 30, 10));
             spriteBatch.Begin();
-            spriteBatch.DrawOutlinedText(font, "AVATAR BATTLE BEES", Color.Gold, Color.Black, 2.0f, 0, new Vector2(640, 160), true);
             for (int i = 0; i < items.Length; i++)
             {
                 bool selected = i == selection;
