@@ -119,9 +119,7 @@ namespace ABB
 
             foreach (FighterAI ai in Global.instance.enemyEntities)
             {
-                // The Game check here makes the RoundOver branch below unreachable, so AI freeze
-                // at round end.
-                if (!ai.needRespawn && gameplayState == GameplayState.Game)
+                if (!ai.needRespawn)
                 {
                     if (gameplayState == GameplayState.Game)
                     {
@@ -209,11 +207,11 @@ namespace ABB
                                 }
                             }
 
-                            // break leaves the whole player loop, so once no point is free no
-                            // later player is tried this frame either.
+                            // continue goes on to the next player, who may have a free point
+                            // on the other side.
                             if (!available)
                             {
-                                break;
+                                continue;
                             }
 
                             bool respawned = false;

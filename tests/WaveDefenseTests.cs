@@ -66,6 +66,21 @@ namespace ABB.Tests
         }
 
         [Fact]
+        public void FightersStillInPlayTurnOnceTheRoundIsOver()
+        {
+            using (Frames frames = StartWaveDefense())
+            {
+                ShootDownEveryWave(frames);
+                FighterAI fighter = new FighterAI();
+                fighter.Reset(new Vector3(0, 450, 600));
+                Global.instance.enemyEntities.Add(fighter);
+                float yaw = fighter.GetRotation().Y;
+                frames.Run(30);
+                Assert.Equal(yaw + 0.5f, fighter.GetRotation().Y, 3);
+            }
+        }
+
+        [Fact]
         public void WavesComeAfterFiveSecondBreaksAndGrow()
         {
             using (Frames frames = StartWaveDefense())
