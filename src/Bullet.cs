@@ -489,6 +489,7 @@ namespace ABB
                                 {
                                     frontCollDistEntity = res;
                                     entityGamer = SignedInGamer.SignedInGamers[i];
+                                    entityNonPlayerId = NO_OBJECT_COLLISION;
                                 }
                             }
                         }
@@ -608,7 +609,7 @@ namespace ABB
 
                         // The level box ahead falls within this frame's movement, so the bullet
                         // hit geometry.
-                        if (frontCollDistLevel != null && frontCollDistLevel <= travelDist)
+                        else if (frontCollDistLevel != null && frontCollDistLevel <= travelDist)
                         {
                             if (this.distToNextCollision != null)
                             {
@@ -684,6 +685,7 @@ namespace ABB
                                 {
                                     frontCollDistEntity2 = res;
                                     entityGamer2 = SignedInGamer.SignedInGamers[i];
+                                    entityNonPlayerId2 = NO_OBJECT_COLLISION;
                                 }
                             }
                         }
@@ -943,8 +945,7 @@ namespace ABB
                         {
                             this.Die(true, true);
                         }
-
-                        if (frontCollDistLevel != null && frontCollDistLevel <= travelDist)
+                        else if (frontCollDistLevel != null && frontCollDistLevel <= travelDist)
                         {
                             if (this.distToNextCollision != null)
                             {

@@ -157,6 +157,44 @@ namespace ABB.Tests
         }
 
         [Fact]
+        public void AGrenadeInsideALevelBoxExplodesOnce()
+        {
+            using (Frames frames = StartWaveDefense(1))
+            {
+                Level level = LevelOf(StateManager.instance.CurrentState);
+                Vector3 inTrunk = new Vector3(0, 175, 0);
+                FighterAI near = AddFighter(inTrunk + new Vector3(100, 0, 0));
+
+                Bullet grenade = new Bullet();
+                grenade.Reset(BulletType.StickyGrenade, 300, inTrunk, Vector3.Forward, Vector3.Zero, Player(0), null, level.levelBoxes, false);
+                grenade.DoCollision(level.levelBoxes);
+
+                Assert.False(grenade.IsActive);
+                Assert.Equal(15, near.Health);
+            }
+        }
+
+        [Fact]
+        public void ABulletHitsThePlayerItCrossedThoughAnEnemyLiesAhead()
+        {
+            using (Frames frames = StartWaveDefense(1))
+            {
+                FighterAI firer = AddFighter(new Vector3(0, 500, -100));
+                AddFighter(new Vector3(0, 500, 300));
+                PlayerEntity crossed = Player(0);
+                crossed.Reset(new Vector3(0, 500, 50));
+
+                Bullet bullet = new Bullet();
+                bullet.Reset(BulletType.MGBullet, 1000, new Vector3(0, 500, 0), Vector3.Forward, Vector3.Zero, firer, null, new(), false);
+                bullet.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(0.1)), false);
+                bullet.DoCollision(new());
+
+                Assert.Equal(95, crossed.Health);
+                Assert.False(bullet.IsActive);
+            }
+        }
+
+        [Fact]
         public void SpawnPointIsFreedOnceItsOccupantIsMoreThanFortyAway()
         {
             using (Frames frames = StartWaveDefense(1))
