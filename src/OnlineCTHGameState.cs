@@ -210,11 +210,11 @@ namespace ABB
             #region Update Remote Animations
 
             //Allow the updating of all AvatarEntity animations
-            foreach (LocalNetworkGamer localGamer in networkSession.LocalGamers)
+            foreach (NetworkGamer remoteGamer in networkSession.RemoteGamers)
             {
-                PlayerEntity localAvatar = localGamer.Tag as PlayerEntity;  //Set each avatar as the method of updating changes
+                PlayerEntity remoteAvatar = remoteGamer.Tag as PlayerEntity;  //Set each avatar as the method of updating changes
 
-                localAvatar.UpdateRemoteAnims(gameTime);
+                remoteAvatar.UpdateRemoteAnims(gameTime);
             }
 
             #endregion
@@ -368,9 +368,7 @@ namespace ABB
             #region Game State Checking for Each Player
             if (gameplayState == GameplayState.Game)
             {
-                // Equality is tested, not >=, so a score that jumps past the limit would not end
-                // the round here; the win checks below use >=.
-                if (redScore == (int)roundScoreLimit || blueScore == (int)roundScoreLimit)
+                if (redScore >= (int)roundScoreLimit || blueScore >= (int)roundScoreLimit)
                 {
                     gameplayState = GameplayState.RoundOver;
                     SoundManager.instance.PlaySound("RoundEnd");
@@ -607,7 +605,8 @@ namespace ABB
                         packetWriter.Write((int)2);
                         networkSession.LocalGamers[_index].SendData(packetWriter, SendDataOptions.Reliable);
 
-                        if (currentLocalAvatar.lastKillerID != 0)
+                        // A killer who has left the session is not found and gets no credit.
+                        if (currentLocalAvatar.lastKillerID != 0 && networkSession.FindGamerById(currentLocalAvatar.lastKillerID) != null)
                         {
                             packetWriter.Write((int)3);
                             // The kill message goes only to the killer's machine; that machine
@@ -883,7 +882,7 @@ namespace ABB
 
                 }
 
-                if (redScore == (int)roundScoreLimit || blueScore == (int)roundScoreLimit)
+                if (redScore >= (int)roundScoreLimit || blueScore >= (int)roundScoreLimit)
                 {
                     gameplayState = GameplayState.RoundOver;
                     SoundManager.instance.PlaySound("RoundEnd");
@@ -1006,8 +1005,7 @@ namespace ABB
                     if (player.respawnTimer <= 0)
                     {
                         // allTaken actually becomes true when a free spawn point exists on the
-                        // player's side; when none is free, the loop breaks and no other gamer is
-                        // respawned this frame.
+                        // player's side; when none is free, the next gamer is tried.
                         bool allTaken = false;
 
                         for (int i = 0; i < level.spawnPoints.Count; i++)
@@ -1020,7 +1018,7 @@ namespace ABB
 
                         if (!allTaken)
                         {
-                            break;
+                            continue;
                         }
 
                         bool havePlaced = false;

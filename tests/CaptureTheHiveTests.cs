@@ -142,6 +142,41 @@ namespace ABB.Tests
         }
 
         [Fact]
+        public void TheGameGoesOnWhenTheKillerLeavesBeforeTheDeathIsSent()
+        {
+            using (Online online = new Online())
+            {
+                NetworkSession host = online.Host();
+                NetworkSession teamMate = online.Join();
+                NetworkSession killer = online.Join();
+                NetworkSession victim = online.Join();
+                online.Pump(() => victim.AllGamers.Count == 4 && killer.AllGamers.Count == 4, host, killer, teamMate, victim);
+                host.StartGame();
+                online.Pump(() => victim.SessionState == NetworkSessionState.Playing, host, killer, teamMate, victim);
+                online.frames.Run(1);
+                PlayerEntity player = (PlayerEntity)victim.LocalGamers[0].Tag;
+                player.Reset(new Vector3(0, 450, 800));
+
+                player.TakeDamage(1000, (PlayerEntity)victim.FindGamerById(3).Tag, true);
+                Assert.Equal(3, player.lastKillerID);
+                online.frames.Press(Keys.P);
+                killer.Dispose();
+                for (int i = 0; i < 100 && victim.AllGamers.Count == 4; i++)
+                {
+                    host.Update();
+                    online.frames.Run(1);
+                    Thread.Sleep(5);
+                }
+                Assert.Equal(3, victim.AllGamers.Count);
+                online.frames.Press(Keys.P);
+                online.frames.Run(1);
+
+                online.frames.State<OnlineCTHGameState>();
+                Assert.True(player.hasSentDeathMessage);
+            }
+        }
+
+        [Fact]
         public void StartPausesThisMachineAndAHostThatQuitsSendsTheGuestBackToFindGames()
         {
             using (Online online = new Online())
