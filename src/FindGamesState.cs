@@ -141,22 +141,23 @@ namespace ABB {
 
                         if (session != null)
                         {
+                            // Set before the join begins, since its callback may fail and clear
+                            // it at once; the catch enables input again after a synchronous throw.
+                            joiningSession = true;
+
+                            SetMessageText("Joining Game...");
                             // The mode is read from the first session property after the join
                             // begins; if that read throws, the catch refreshes the list while the
                             // join is still in progress.
                             NetworkSession.BeginJoin(session, new AsyncCallback(GameJoined), null);
 							stateToJoin = (GameState)(session.SessionProperties[0].Value);
-                            // Set only after BeginJoin returns, so a synchronous throw leaves
-                            // input enabled.
-                            joiningSession = true;
-
-                            SetMessageText("Joining Game...");
                         }
 					}
                     catch (Exception e)
                     {
                         string exMess = e.Message;
 
+                        joiningSession = false;
                         RefreshGameList();
                         SetMessageText("Join Game Failed!");
                     }
