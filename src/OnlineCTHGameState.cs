@@ -962,25 +962,25 @@ namespace ABB
             }
         }
 
-        public void SpawnPlayer(NetworkGamer g, int p)
+        public void SpawnPlayer(NetworkGamer gamer, int index)
         {
             // Spawn requests can come from the network, so a missing gamer or an out-of-range
             // index is ignored.
-            if (g == null || p < 0 || p >= level.spawnPoints.Count)
+            if (gamer == null || index < 0 || index >= level.spawnPoints.Count)
             {
                 return;
             }
 
-            PlayerEntity player = g.Tag as PlayerEntity;
+            PlayerEntity player = gamer.Tag as PlayerEntity;
 
             // A player already alive is not reset, so a repeated spawn message has no effect.
             if (player != null && player.needRespawn)
             {
-                player.Reset(level.spawnPoints[p].position);
+                player.Reset(level.spawnPoints[index].position);
                 // The respawn timer is reloaded here so the next death waits the full delay again.
                 player.respawnTimer = roundRespawnSetting;
-                level.spawnPoints[p].occupyingEntity = player;
-                level.spawnPoints[p].inUse = true;
+                level.spawnPoints[index].occupyingEntity = player;
+                level.spawnPoints[index].inUse = true;
             }
         }
 
@@ -1004,19 +1004,19 @@ namespace ABB
                     player.respawnTimer -= timeDelta;
                     if (player.respawnTimer <= 0)
                     {
-                        // allTaken actually becomes true when a free spawn point exists on the
-                        // player's side; when none is free, the next gamer is tried.
-                        bool allTaken = false;
+                        // available is set when a free spawn point exists on the player's side;
+                        // when none is free, the next gamer is tried.
+                        bool available = false;
 
                         for (int i = 0; i < level.spawnPoints.Count; i++)
                         {
                             if (!level.spawnPoints[i].inUse && level.spawnPoints[i].side == player.EntitySide)
                             {
-                                allTaken = true;
+                                available = true;
                             }
                         }
 
-                        if (!allTaken)
+                        if (!available)
                         {
                             continue;
                         }
