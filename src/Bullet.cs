@@ -567,7 +567,7 @@ namespace ABB
                                         // explosion or spark then appears at the surface instead
                                         // of past it.
                                         this.position = this.posAtLastCollisionCheck - 
-                                            this.direction * ((float)distToNextCollision.Value);
+                                            this.direction * distToNextCollision.Value;
                                     }
 
                                     this.Die(true, false);
@@ -614,7 +614,7 @@ namespace ABB
                             if (this.distToNextCollision != null)
                             {
                                 this.position = this.posAtLastCollisionCheck -
-                                    this.direction * ((float)distToNextCollision.Value);
+                                    this.direction * distToNextCollision.Value;
                             }
                             this.Die(true, false);
                         }
@@ -747,7 +747,7 @@ namespace ABB
                                 if (this.distToNextCollision != null)
                                 {
                                     this.position = this.posAtLastCollisionCheck -
-                                        this.direction * ((float)distToNextCollision.Value);
+                                        this.direction * distToNextCollision.Value;
                                 }
 
                                 this.Die(true, false);
@@ -950,7 +950,7 @@ namespace ABB
                             if (this.distToNextCollision != null)
                             {
                                 this.position = this.posAtLastCollisionCheck -
-                                    this.direction * ((float)distToNextCollision.Value);
+                                    this.direction * distToNextCollision.Value;
                             }
                             this.Die(true, true);
                         }

@@ -264,7 +264,7 @@ namespace ABB
                             bool shoot = packetReader.ReadBoolean();
                             // The id is written from currentTargetID as a byte; 0 means no killer,
                             // so gamer ids are assumed never to be 0 here.
-                            byte killerid = (byte)packetReader.ReadByte();
+                            byte killerid = packetReader.ReadByte();
                             bool needRespawn = packetReader.ReadBoolean();
                             int score = packetReader.ReadInt32();
                             bool isCarrying = packetReader.ReadBoolean();
@@ -272,7 +272,7 @@ namespace ABB
                             Entity killer;
                             if (killerid != 0)
                             {
-                                NetworkGamer killerGamer = networkSession.FindGamerById((byte)killerid);
+                                NetworkGamer killerGamer = networkSession.FindGamerById(killerid);
                                 // The killer may have left the session since the packet was sent,
                                 // so a missing gamer becomes a null killer instead of an
                                 // exception.
@@ -328,7 +328,7 @@ namespace ABB
                                     blueScore += 1;
                                 }
 
-                                packetWriter.Write((int)5); //Write message type
+                                packetWriter.Write(5); //Write message type
                                 packetWriter.Write(redScore);
                                 packetWriter.Write(blueScore);
                                 ///Every player updates the score each time a a set of scores is received
@@ -368,7 +368,7 @@ namespace ABB
             #region Game State Checking for Each Player
             if (gameplayState == GameplayState.Game)
             {
-                if (redScore >= (int)roundScoreLimit || blueScore >= (int)roundScoreLimit)
+                if (redScore >= roundScoreLimit || blueScore >= roundScoreLimit)
                 {
                     gameplayState = GameplayState.RoundOver;
                     SoundManager.instance.PlaySound("RoundEnd");
@@ -377,19 +377,19 @@ namespace ABB
                     for (int x = 0; x < networkSession.LocalGamers.Count; x++)
                     {
                         PlayerEntity plyr = networkSession.LocalGamers[x].Tag as PlayerEntity;
-                        if (plyr.EntitySide == Side.Red && redScore >= (int)roundScoreLimit)
+                        if (plyr.EntitySide == Side.Red && redScore >= roundScoreLimit)
                         {
                             plyr.SetWinAnimation();
                         }
-                        else if (plyr.EntitySide == Side.Red && blueScore >= (int)roundScoreLimit)
+                        else if (plyr.EntitySide == Side.Red && blueScore >= roundScoreLimit)
                         {
                             plyr.SetLoseAnimation();
                         }
-                        else if (plyr.EntitySide == Side.Blue && redScore >= (int)roundScoreLimit)
+                        else if (plyr.EntitySide == Side.Blue && redScore >= roundScoreLimit)
                         {
                             plyr.SetLoseAnimation();
                         }
-                        else if (plyr.EntitySide == Side.Blue && blueScore >= (int)roundScoreLimit)
+                        else if (plyr.EntitySide == Side.Blue && blueScore >= roundScoreLimit)
                         {
                             plyr.SetWinAnimation();
                         }
@@ -602,13 +602,13 @@ namespace ABB
                     // 3) are sent only once for each death.
                     if (currentLocalAvatar.needRespawn && !currentLocalAvatar.hasSentDeathMessage)
                     {
-                        packetWriter.Write((int)2);
+                        packetWriter.Write(2);
                         networkSession.LocalGamers[_index].SendData(packetWriter, SendDataOptions.Reliable);
 
                         // A killer who has left the session is not found and gets no credit.
                         if (currentLocalAvatar.lastKillerID != 0 && networkSession.FindGamerById(currentLocalAvatar.lastKillerID) != null)
                         {
-                            packetWriter.Write((int)3);
+                            packetWriter.Write(3);
                             // The kill message goes only to the killer's machine; that machine
                             // then credits its own local gamer.
                             networkSession.LocalGamers[_index].SendData(packetWriter, SendDataOptions.Reliable, networkSession.FindGamerById(currentLocalAvatar.lastKillerID));
@@ -632,7 +632,7 @@ namespace ABB
                 }
                 // This field order defines message type 0; the readers in Update and UpdatePaused
                 // must stay in step with it.
-                packetWriter.Write((int)0);
+                packetWriter.Write(0);
                 packetWriter.Write(currentLocalAvatar.GetPosition());
                 packetWriter.Write(currentLocalAvatar.GetRotation());
                 packetWriter.Write(InputState.instance.GetAnalogueTriggers(currentLocalAvatar.playerIndex, PadButtons.LeftTrigger));
@@ -698,7 +698,7 @@ namespace ABB
                             float lTrigger = packetReader.ReadSingle();
                             float rTrigger = packetReader.ReadSingle();
                             bool shoot = packetReader.ReadBoolean();
-                            byte killerid = (byte)packetReader.ReadByte();
+                            byte killerid = packetReader.ReadByte();
                             bool needRespawn = packetReader.ReadBoolean();
                             int score = packetReader.ReadInt32();
                             bool isCarrying = packetReader.ReadBoolean();
@@ -706,7 +706,7 @@ namespace ABB
                             Entity killer;
                             if (killerid != 0)
                             {
-                                NetworkGamer killerGamer = networkSession.FindGamerById((byte)killerid);
+                                NetworkGamer killerGamer = networkSession.FindGamerById(killerid);
                                 killer = killerGamer != null ? killerGamer.Tag as PlayerEntity : null;
                             }
                             else
@@ -752,7 +752,7 @@ namespace ABB
                                 {
                                     blueScore += 1;
                                 }
-                                packetWriter.Write((int)5); //Write message type
+                                packetWriter.Write(5); //Write message type
                                 packetWriter.Write(redScore);
                                 packetWriter.Write(blueScore);
                                 ///Every player updates the score each time a a set of scores is received
@@ -847,7 +847,7 @@ namespace ABB
                                     //--- If you are not the host, send a command to the server
                                     if (!networkSession.IsHost)
                                     {
-                                        packetWriter.Write((int)4);
+                                        packetWriter.Write(4);
                                         networkSession.LocalGamers[x].SendData(packetWriter, SendDataOptions.Reliable);
                                     }
                                     //--- else treat it as if the host deposited a pollen
@@ -864,7 +864,7 @@ namespace ABB
                                         {
                                             blueScore += 1;
                                         }
-                                        packetWriter.Write((int)5); //Write message type
+                                        packetWriter.Write(5); //Write message type
                                         packetWriter.Write(redScore);
                                         packetWriter.Write(blueScore);
                                         ///Update the score for all players
@@ -882,7 +882,7 @@ namespace ABB
 
                 }
 
-                if (redScore >= (int)roundScoreLimit || blueScore >= (int)roundScoreLimit)
+                if (redScore >= roundScoreLimit || blueScore >= roundScoreLimit)
                 {
                     gameplayState = GameplayState.RoundOver;
                     SoundManager.instance.PlaySound("RoundEnd");
@@ -1032,7 +1032,7 @@ namespace ABB
 
                             if (!level.spawnPoints[index].inUse && level.spawnPoints[index].side == player.EntitySide)
                             {
-                                packetWriter.Write((int)1);
+                                packetWriter.Write(1);
                                 packetWriter.Write(index);
                                 packetWriter.Write(gamer.Id);
                                 // Sent reliably, because a lost spawn message would leave that
