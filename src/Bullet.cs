@@ -1070,10 +1070,6 @@ namespace ABB
             this.collisionRay.Direction = -this.direction;
             this.collisionRay.Position = this.position;
 
-            // Distance travelled since last check for collisions
-            float travelDist =
-                (this.posAtLastCollisionCheck - this.position).Length();
-
             float? behindCollDistLevel = null;
             {
                 // Loop through level box objects
@@ -1188,10 +1184,6 @@ namespace ABB
             // of the online path.
             this.collisionRay.Direction = -this.direction;
             this.collisionRay.Position = this.position;
-
-            // Distance travelled since last check for collisions
-            float travelDist =
-                (this.posAtLastCollisionCheck - this.position).Length();
 
             float? behindCollDistLevel = null;
             {

@@ -56,9 +56,8 @@ namespace ABB {
 					SoundManager.instance.PlaySound("MenuSelect");
 
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string exMess = e.Message;
 				}
 			}
 			
@@ -73,9 +72,8 @@ namespace ABB {
 					SoundManager.instance.PlaySound("MenuSelect");
 
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string exMess = e.Message;
 				}
 			}
 
@@ -91,9 +89,8 @@ namespace ABB {
 					SoundManager.instance.PlaySound("MenuSelect");
 
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string exMess = e.Message;
 				}
 			}
 			
@@ -108,9 +105,8 @@ namespace ABB {
 					SoundManager.instance.PlaySound("MenuSelect");
 
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string exMess = e.Message;
 				}
 			}
 		}

@@ -153,10 +153,8 @@ namespace ABB {
 							stateToJoin = (GameState)(session.SessionProperties[0].Value);
                         }
 					}
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string exMess = e.Message;
-
                         joiningSession = false;
                         RefreshGameList();
                         SetMessageText("Join Game Failed!");

@@ -173,9 +173,8 @@ namespace ABB
                 // frame needs a live session.
                 networkSession.Update();   //generally does nothing, until you invite someone to your game
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string message = ex.Message;
                 if (networkSession != null)
                 {
                     networkSession.Dispose();
@@ -665,9 +664,8 @@ namespace ABB
                 // and the ones received can be read in the same frame.
                 networkSession.Update();   //generally does nothing, until you invite someone to your game
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string message = ex.Message;
                 // Unlike in UpdatePaused, there is no null check here; the check at the top of
                 // Update guarantees a session at this point.
                 networkSession.Dispose();
