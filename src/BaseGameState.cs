@@ -153,7 +153,7 @@ namespace ABB
                             dir.Normalize();
                         }
 
-                        float currentSize = 20.0f;
+                        float currentSize = Entity.Radius;
 
                         float currentDistance = Vector3.Distance(first, second);
 

@@ -242,7 +242,7 @@ namespace ABB
             float z = faceThis.Z - position.Z;
 
             float desiredAngle = (float)Math.Atan2(z, -x);
-            desiredAngle -= (float)Math.PI / 2;
+            desiredAngle -= MathHelper.PiOver2;
             float difference = WrapAngle(desiredAngle - currentAngle);
 
             difference = MathHelper.Clamp(difference, -turnSpeed, turnSpeed);
@@ -260,7 +260,7 @@ namespace ABB
             float distanceToFaceXZ = new Vector2(faceThis.X - position.X, faceThis.Z - position.Z).Length();
 
             float desiredAngle = (float)Math.Atan2(distanceToFaceXZ, y);
-            desiredAngle -= (float)Math.PI / 2;
+            desiredAngle -= MathHelper.PiOver2;
             float difference = WrapAngle(desiredAngle - currentAngle);
 
             difference = MathHelper.Clamp(difference, -turnSpeed, turnSpeed);

@@ -80,7 +80,7 @@ namespace ABB
                     {
                         if (roundBreakTimer > 0.0f)
                         {
-                            roundBreakTimer -= (float)gameTime.ElapsedGameTime.TotalSeconds;
+                            roundBreakTimer -= timePassed;
                         }
                         else
                         {
