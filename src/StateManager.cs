@@ -50,13 +50,13 @@ namespace ABB
         /// <summary>
         /// name is the menu to open for GameState.Menu and the level to play for a game state.
         /// </summary>
-        public void ChangeState(GameState gameState, string menuName)
+        public void ChangeState(GameState gameState, string name)
         {
             lock (changeLock)
             {
                 changePending = true;
                 nextGameState = gameState;
-                nextName = menuName;
+                nextName = name;
             }
         }
 
