@@ -43,7 +43,7 @@ namespace ABB
         /// Initialises the game state
         /// </summary>
         /// <param name="serv">The service that the game state should use</param>
-        /// <param name="levelName">The name of the level that will be displayed (no longer used)</param>
+        /// <param name="levelName">The name of the level that will be displayed</param>
         public override void Initialise(IServiceProvider serv, string levelName)
         {
             //--- Initialises the shared variables -----------------------------------------------
@@ -208,7 +208,7 @@ namespace ABB
 
             #region Update Remote Animations
 
-            //Allow the updating of all AvatarEntity animations
+            //Allow the updating of all PlayerEntity animations
             foreach (NetworkGamer remoteGamer in networkSession.RemoteGamers)
             {
                 PlayerEntity remoteAvatar = remoteGamer.Tag as PlayerEntity;  //Set each avatar as the method of updating changes
@@ -1070,7 +1070,7 @@ namespace ABB
         }
 
         /// <summary>
-        /// Draws the online CombatState's game display
+        /// Draws the online Capture the Hive game display
         /// </summary>
         /// <param name="gameTime">gameTime for drawing</param>
         public override void Draw(GameTime gameTime, SpriteBatch spriteBatch)
