@@ -538,9 +538,10 @@ namespace Microsoft.Xna.Framework.Net
 
         void Drop(Link link)
         {
-            link.Close();
             lock (sync)
             {
+                // Closed under the lock, so no other thread sends on it while it is still listed.
+                link.Close();
                 if (!clients.Remove(link))
                 {
                     return;
